@@ -1,0 +1,8 @@
+using ReactiveUI;
+
+namespace ObvoDex.ViewModels;
+
+public class ViewModelBase : ReactiveObject
+{
+
+}
