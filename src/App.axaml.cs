@@ -32,7 +32,7 @@ namespace ObvoDex
                 }
                 else
                 {
-                    if (TryGetFeature<IActivatableLifetime>() is { } activatableLifetime)
+                    if (TryGetFeature(typeof(IActivatableLifetime)) is IActivatableLifetime activatableLifetime)
                     {
                         // A running instance receives later protocol links through activation,
                         // passing the URI to the existing view model rather than opening a second

@@ -11,7 +11,7 @@ using Avalonia.Threading;
 using ObvoDex.ViewModels;
 using SIX.TimApi;
 using SIX.TimApi.Constants;
-using SSAPI;
+using static ObvoDex.SSAPI;
 
 // ANZ Model
 

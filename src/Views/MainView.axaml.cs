@@ -11,7 +11,7 @@ namespace ObvoDex.Views
     public partial class MainView : UserControl
     {
         /// <summary>
-        /// The view binds StatusText from the MainViewModel set as DataContext by the window or
+        /// The view binds Status from the MainViewModel set as DataContext by the window or
         /// single-view lifetime.
         /// </summary>
         public MainView()
