@@ -127,7 +127,7 @@ namespace ObvoDex.Models {
             if (!string.IsNullOrEmpty(rw.response_url)) {
                 
                 var apiURI = new Uri(rw.response_url);
-                api_url = apiURI.Scheme + "://" + apiURI.Host;
+                api_url = apiURI.GetLeftPart(UriPartial.Authority);
             }
             api_token = rw.response_token;
             if (statusID > 0) {
@@ -170,6 +170,7 @@ namespace ObvoDex.Models {
                     response.response = new Response();
                 }
                 response.response.extra_fields = req.response_extra_fields;
+                response.status_id = status_id;
                 var result = await SSAPI.Generic_API_Call(Utils.JSONSerialise<HTTPResponseRequest>(response), req.response_url, null, req.response_token ?? "");
                 if (result == null) {
                     UpdateStatus("error", "Unknown error - null returned from ZalreRix");
