@@ -21,7 +21,7 @@ public class CardPaymentTests : IClassFixture<Service>
     }
 
     string Link(int statusId, string type, object? voidReference = null, int? linkedPaymentId = null, string? token = Service.Token, string? apiUrl = null) =>
-        Wait.Link($"payment/anzwl/{statusId}", new
+        Support.Link($"payment/anzwl/{statusId}", new
         {
             transaction_id = 77, currency = "AUD", amount = 25.5, payment_type_id = 3, type, void_reference = voidReference,
             linked_payment_id = linkedPaymentId, api_url = apiUrl ?? service.Url, api_token = token, terminal_id = "12345678"
@@ -33,16 +33,16 @@ public class CardPaymentTests : IClassFixture<Service>
     // Status updates are sent without waiting, so one may still be on its way when the program closes.
     JsonNode Update(int statusId, string code)
     {
-        Wait.Until(() => Updates(statusId).Any(u => (string?)u["code"] == code), 5);
+        Support.Until(() => Updates(statusId).Any(u => (string?)u["code"] == code), 5);
         return Updates(statusId).Last(u => (string?)u["code"] == code);
     }
 
-    static Process Start(string link) => Process.Start("dotnet", [Wait.Built("src", "ObvoDex.dll"), link]);
+    static Process Start(string link) => Process.Start("dotnet", [Support.Built("src", "ObvoDex.dll"), link]);
 
     Process WaitingForTheCard(int statusId)
     {
         var program = Start(Link(statusId, "sale"));
-        Wait.Until(() => Updates(statusId).Any(u => (string?)u["text"] == "Present card"));
+        Support.Until(() => Updates(statusId).Any(u => (string?)u["text"] == "Present card"));
         return program;
     }
 
@@ -139,8 +139,8 @@ public class CardPaymentTests : IClassFixture<Service>
     [InlineData("cancelled", Service.Token, false, "Payment request cancelled in ZalreRix.")]
     public void LaunchStopsWhenTheServiceSaysNo(string callerCode, string token, bool unreachable, string message)
     {
-        var view = new MainViewModel(Link(Pending(callerCode), "sale", token: token, apiUrl: unreachable ? $"http://127.0.0.1:{Wait.FreePort()}" : null));
+        var view = new MainViewModel(Link(Pending(callerCode), "sale", token: token, apiUrl: unreachable ? $"http://127.0.0.1:{Support.FreePort()}" : null));
 
-        Wait.Until(() => view.Status == message);
+        Support.Until(() => view.Status == message);
     }
 }

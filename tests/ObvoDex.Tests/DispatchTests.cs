@@ -9,9 +9,9 @@ public class DispatchTests
     public void HttpLinkMakesItsRequest()
     {
         using var target = new Listener();
-        var view = new MainViewModel(Wait.Link("http/5", new { request = new { method = "GET", url = target.Url + "/ping" } }));
+        var view = new MainViewModel(Support.Link("http/5", new { request = new { method = "GET", url = target.Url + "/ping" } }));
 
-        Wait.Until(() => view.Status == "Response received");
+        Support.Until(() => view.Status == "Response received");
         var request = Assert.Single(target.Requests);
         Assert.Equal(("GET", "/ping"), (request.Method, request.Path));
     }

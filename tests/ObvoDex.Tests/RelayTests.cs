@@ -11,9 +11,9 @@ public class RelayTests
     {
         using var target = new Listener();
         var headers = new[] { new { key = "Content-Type", value = "text/plain" }, new { key = "X-Salon", value = "7" } };
-        var view = new MainViewModel(Wait.Link("http/5", new { request = new { method = "POST", url = target.Url + "/orders", body = "a=1", headers } }));
+        var view = new MainViewModel(Support.Link("http/5", new { request = new { method = "POST", url = target.Url + "/orders", body = "a=1", headers } }));
 
-        Wait.Until(() => view.Status == "Response received");
+        Support.Until(() => view.Status == "Response received");
         var request = Assert.Single(target.Requests);
         Assert.Equal(("POST", "/orders", "a=1"), (request.Method, request.Path, request.Body));
         Assert.Equal(("text/plain", "7"), (request.Headers["Content-Type"], request.Headers["X-Salon"]));
@@ -26,7 +26,7 @@ public class RelayTests
         target.Answer = request => request.Path == "/v1/http/response"
             ? (200, $"{{\"success\":true,\"request\":{{\"request\":{{\"method\":\"DELETE\",\"url\":\"{target.Url}/follow-up\"}}}}}}")
             : (201, "made");
-        var view = new MainViewModel(Wait.Link("http/9", new
+        var view = new MainViewModel(Support.Link("http/9", new
         {
             request = new { method = "GET", url = target.Url + "/make" },
             response_url = target.Url + "/v1/http/response",
@@ -34,7 +34,7 @@ public class RelayTests
             response_extra_fields = new[] { new { extra_field = "k", value = "v" } }
         }));
 
-        Wait.Until(() => view.Status == "Response received");
+        Support.Until(() => view.Status == "Response received");
         var forwarded = target.Requests.Single(r => r.Path == "/v1/http/response");
         var body = JsonNode.Parse(forwarded.Body)!;
         Assert.Equal("Bearer tok", forwarded.Headers["Authorization"]);
@@ -49,14 +49,14 @@ public class RelayTests
     {
         using var target = new Listener();
         using var service = new Service();
-        var view = new MainViewModel(Wait.Link("http/9", new
+        var view = new MainViewModel(Support.Link("http/9", new
         {
             request = new { method = "GET", url = target.Url },
             response_url = service.Url + "/v1/http/response",
             response_token = "wrong"
         }));
 
-        Wait.Until(() => service.Received("/v1/status/update").Count > 0);
+        Support.Until(() => service.Received("/v1/status/update").Count > 0);
         Assert.Equal("Invalid API token", view.Status);
         var status = service.Received("/v1/status/update").Single()["status"]!;
         Assert.Equal((9, "error", "Invalid API token"), ((int)status["status_id"]!, (string)status["code"]!, (string)status["text"]!));
@@ -66,7 +66,7 @@ public class RelayTests
     public void ResponseUrlWithoutTokenMakesNoRequest()
     {
         using var target = new Listener();
-        var view = new MainViewModel(Wait.Link("http/9", new { request = new { method = "GET", url = target.Url }, response_url = target.Url }));
+        var view = new MainViewModel(Support.Link("http/9", new { request = new { method = "GET", url = target.Url }, response_url = target.Url }));
 
         Thread.Sleep(500);
         Assert.Equal("Did not make request as response path is invalid - missing token", view.Status);

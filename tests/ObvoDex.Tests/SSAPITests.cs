@@ -20,6 +20,6 @@ public class SSAPITests
         Assert.Equal("InternalServerError", (await Failure((500, "{}"))).details!.Single());
         Assert.Equal("API call failed, no error returned", (await Failure((200, "{\"success\":false}"))).details!.Single());
         Assert.Equal("No status returned", (await Failure((200, "{\"success\":true}"))).details!.Single());
-        Assert.Contains("refused", (await Failure((200, ""), $"http://127.0.0.1:{Wait.FreePort()}")).details!.Single());
+        Assert.Contains("refused", (await Failure((200, ""), $"http://127.0.0.1:{Support.FreePort()}")).details!.Single());
     }
 }

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace ObvoDex.Tests;
 
-static class Wait
+static class Support
 {
     public static void Until(Func<bool> done, int seconds = 20)
     {
@@ -53,7 +53,7 @@ sealed class Listener : IDisposable
     readonly HttpListener http = new();
     public readonly ConcurrentQueue<Received> Requests = new();
     public Func<Received, (int, string)> Answer = _ => (200, "hello");
-    public string Url { get; } = $"http://127.0.0.1:{Wait.FreePort()}";
+    public string Url { get; } = $"http://127.0.0.1:{Support.FreePort()}";
 
     public Listener()
     {
@@ -84,16 +84,16 @@ sealed class Listener : IDisposable
 public sealed class Service : IDisposable
 {
     public const string Token = "test-token";
-    public string Url { get; } = $"http://127.0.0.1:{Wait.FreePort()}";
+    public string Url { get; } = $"http://127.0.0.1:{Support.FreePort()}";
     readonly ConcurrentQueue<string> lines = new();
     readonly Process process;
 
     public Service()
     {
-        process = Process.Start(new ProcessStartInfo("dotnet", [Wait.Built("stubs/ZalreRixApi", "ZalreRixApi.dll"), "--urls", Url, "--token", Token]) { RedirectStandardOutput = true })!;
+        process = Process.Start(new ProcessStartInfo("dotnet", [Support.Built("stubs/ZalreRixApi", "ZalreRixApi.dll"), "--urls", Url, "--token", Token]) { RedirectStandardOutput = true })!;
         process.OutputDataReceived += (_, e) => { if (e.Data != null) lines.Enqueue(e.Data); };
         process.BeginOutputReadLine();
-        Wait.Until(() => lines.Any(l => l.Contains("Now listening")));
+        Support.Until(() => lines.Any(l => l.Contains("Now listening")));
     }
 
     public List<JsonNode> Received(string path) =>
