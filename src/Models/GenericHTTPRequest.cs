@@ -148,7 +148,7 @@ namespace ObvoDex.Models {
             if (req.wait_ms.HasValue) {
                 if (req.wait_ms.Value > 0) {
                     UpdateStatus(null, "Waiting " + req.wait_ms + "ms before making request...");
-                    Thread.Sleep(req.wait_ms.Value);
+                    await Task.Delay(req.wait_ms.Value);
                 }
             }
             UpdateStatus(null, "Attempting to make request");
@@ -214,7 +214,7 @@ namespace ObvoDex.Models {
                             foreach (KeyValue header in request.headers) {
                                 if (!string.IsNullOrEmpty(header.key) && header.key.ToLower() == "content-type") {
                                     // try to set the value on the content msg headers
-                                    content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(header.value ?? "application/json");
+                                    content.Headers.ContentType = System.Net.Http.Headers.MediaTypeHeaderValue.Parse(header.value ?? "application/json");
                                 }
                             }
                         }

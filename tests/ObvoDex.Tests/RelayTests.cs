@@ -10,13 +10,13 @@ public class RelayTests
     public void PostArrivesAsDescribed()
     {
         using var target = new Listener();
-        var headers = new[] { new { key = "Content-Type", value = "text/plain" }, new { key = "X-Salon", value = "7" } };
+        var headers = new[] { new { key = "Content-Type", value = "text/plain; charset=utf-8" }, new { key = "X-Salon", value = "7" } };
         var view = new MainViewModel(Support.Link("http/5", new { request = new { method = "POST", url = target.Url + "/orders", body = "a=1", headers } }));
 
         Support.Until(() => view.Status == "Response received");
         var request = Assert.Single(target.Requests);
         Assert.Equal(("POST", "/orders", "a=1"), (request.Method, request.Path, request.Body));
-        Assert.Equal(("text/plain", "7"), (request.Headers["Content-Type"], request.Headers["X-Salon"]));
+        Assert.Equal(("text/plain; charset=utf-8", "7"), (request.Headers["Content-Type"], request.Headers["X-Salon"]));
     }
 
     [Fact]
