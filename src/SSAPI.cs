@@ -93,15 +93,16 @@ namespace ObvoDex
 
             /// <summary>
             /// The result is never returned; with awaitResponse false the request is started and
-            /// not awaited, so failures go unseen by the caller.
+            /// not awaited, so failures go unseen by the caller. With awaitResponse true the caller
+            /// is held until the service answers, so an update sent just before closing arrives.
             /// </summary>
-            public static async void API_Update(UpdateStatusUpdateRequest req, string? api_url, string? api_token, bool awaitResponse = false)
+            public static void API_Update(UpdateStatusUpdateRequest req, string? api_url, string? api_token, bool awaitResponse = false)
             {
                 if (api_url == null || api_token == null)
                     return;
 
                 if (awaitResponse)
-                    await CallAPIAsync(api_url ?? "", "/v1/status/update", api_token ?? "", HttpMethod.Post, Utils.JSONSerialise(req));
+                    Task.Run(() => CallAPIAsync(api_url ?? "", "/v1/status/update", api_token ?? "", HttpMethod.Post, Utils.JSONSerialise(req))).Wait();
                 else
                     CallAPIAsync(api_url ?? "", "/v1/status/update", api_token ?? "", HttpMethod.Post, Utils.JSONSerialise(req));
             }
@@ -198,9 +199,8 @@ namespace ObvoDex
                         requestMessage.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
                         requestMessage.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                         requestMessage.Content = new StringContent(data, System.Text.Encoding.UTF8, "application/json");
-                        // A fresh client per call sends the bearer token and JSON body; only
-                        // HttpRequestException is caught, so timeouts and other errors reach the
-                        // caller.
+                        // A fresh client per call sends the bearer token and JSON body; any
+                        // failure, a timeout included, comes back as an error.
                         var response = await httpClient.SendAsync(requestMessage);
                         var jsonResponse = await response.Content.ReadAsStringAsync();
 
@@ -227,9 +227,9 @@ namespace ObvoDex
                     }
                 }
             }
-            catch (HttpRequestException httpReqEx)
+            catch (Exception ex)
             {
-                return (null, new Error { code = Error.Code_UnknownError, message = Error.Message_UnknownError, details = new List<string>(new[] { httpReqEx.Message }) });
+                return (null, new Error { code = Error.Code_UnknownError, message = Error.Message_UnknownError, details = new List<string>(new[] { ex.Message }) });
             }
         }
 

@@ -21,5 +21,17 @@ public class SSAPITests
         Assert.Equal("API call failed, no error returned", (await Failure((200, "{\"success\":false}"))).details!.Single());
         Assert.Equal("No status returned", (await Failure((200, "{\"success\":true}"))).details!.Single());
         Assert.Contains("refused", (await Failure((200, ""), $"http://127.0.0.1:{Support.FreePort()}")).details!.Single());
+        Assert.Contains("invalid", (await Failure((200, "OK"))).details!.Single());
+    }
+
+    [Fact]
+    public void StatusUpdateThatAwaitsTheResponseHoldsTheCallerUntilTheServiceAnswers()
+    {
+        using var service = new Listener();
+        bool answered = false;
+        service.Answer = _ => { Thread.Sleep(300); answered = true; return (200, "{\"success\":true}"); };
+
+        SSAPI.StatusUpdate.API_Update(new SSAPI.UpdateStatusUpdateRequest { status = new SSAPI.StatusUpdate { status_id = 1, code = "complete" } }, service.Url, "t", true);
+        Assert.True(answered);
     }
 }
