@@ -102,6 +102,7 @@ namespace ObvoDex.Models
                                 lt.Shutdown();
                             }
                         });
+                        break;
                     }
                     System.Threading.Thread.Sleep(1000);
                 }
@@ -170,6 +171,7 @@ namespace ObvoDex.Models
             {
                 ignoreTerminalStatusUpdates = true;
                 UpdateStatus("error", String.IsNullOrEmpty(ex.ErrorMessage) ? ex.Message : ex.ErrorMessage, true);
+                Disconnect();
                 if (Avalonia.Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime lifetime)
                 {
                     lifetime.Shutdown();
@@ -180,6 +182,7 @@ namespace ObvoDex.Models
             {
                 ignoreTerminalStatusUpdates = true;
                 UpdateStatus("error", "Error connecting to terminal: " + e.Message);
+                Disconnect();
                 if (Avalonia.Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime lifetime)
                 {
                     lifetime.Shutdown();
@@ -357,16 +360,16 @@ namespace ObvoDex.Models
             Payment p = new Payment
             {
                 payment_type_id = ED.payment_type_id,
-                amount = type == TransactionType.Void ? -ED.amount : ED.amount, // amount
+                amount = type == TransactionType.Void || type == TransactionType.Refund ? -ED.amount : ED.amount, // amount
                                                                                 // credit_card - it is undecideable what this should be so logging it in extra_fields instead
                 gateway = "worldline",
                 pos_id = posId,
                 extra_fields = new List<ExtraField> { // extra fields
                     new ExtraField("currency", ED.currency ?? "AUD"),
                     new ExtraField("status", "APPROVED"),
-                    new ExtraField("receipt_customer", transactionCompletedEventArgs.TransactionResponse.PrintData.CardholderReceipt),
-                    new ExtraField("receipt_merchant", transactionCompletedEventArgs.TransactionResponse.PrintData.MerchantReceipt),
-                    new ExtraField("reference_number", transactionCompletedEventArgs.TransactionResponse.TransactionInformation.TransRef),
+                    new ExtraField("receipt_customer", transactionCompletedEventArgs.TransactionResponse.PrintData?.CardholderReceipt),
+                    new ExtraField("receipt_merchant", transactionCompletedEventArgs.TransactionResponse.PrintData?.MerchantReceipt),
+                    new ExtraField("reference_number", transactionCompletedEventArgs.TransactionResponse.TransactionInformation?.TransRef),
                 }
             };
             AddPaymentRequest apiRequest = new AddPaymentRequest
@@ -431,7 +434,7 @@ namespace ObvoDex.Models
                     return;
                 }
                 // Finish everything up
-                UpdateStatus("complete", "Ready.");
+                UpdateStatus("complete", "Ready.", true);
             }
             else
             {
@@ -497,12 +500,18 @@ namespace ObvoDex.Models
                     item_sub_type = "worldline",
                     item_id = iid != 0 ? iid : default(int?),
                     extra_fields = new List<ExtraField>{ // extra fields
-                        new ExtraField("receipt", balanceCompletedEventArgs.BalanceResponse.PrintData.MerchantReceipt)
+                        new ExtraField("receipt", balanceCompletedEventArgs.BalanceResponse.PrintData?.MerchantReceipt)
                 }
                 }
             };
-            await SSAPI.CallAPIAsync(ED.api_url ?? "", "/v1/activity_log/add", ED.api_token ?? "", HttpMethod.Post, Utils.JSONSerialise(apiRequest));
-            UpdateStatus("complete", "Ready.");
+            var (_, logErr) = await SSAPI.CallAPIAsync(ED.api_url ?? "", "/v1/activity_log/add", ED.api_token ?? "", HttpMethod.Post, Utils.JSONSerialise(apiRequest));
+            if (logErr != null)
+            {
+                UpdateStatus("error", logErr.message ?? "Unknown error", true);
+                Disconnect();
+                return;
+            }
+            UpdateStatus("complete", "Ready.", true);
             Disconnect();
             if (Avalonia.Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime lt)
             {

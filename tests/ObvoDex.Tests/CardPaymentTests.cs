@@ -30,7 +30,7 @@ public class CardPaymentTests : IClassFixture<Service>
     List<JsonNode> Updates(int statusId) =>
         service.Received("/v1/status/update").Select(u => u["status"]!).Where(s => (int)s["status_id"]! == statusId).ToList();
 
-    // Status updates are sent without waiting, so one may still be on its way when the program closes.
+    // Updates sent without waiting may arrive out of order.
     JsonNode Update(int statusId, string code)
     {
         Support.Until(() => Updates(statusId).Any(u => (string?)u["code"] == code), 5);
@@ -53,11 +53,13 @@ public class CardPaymentTests : IClassFixture<Service>
     static Dictionary<string, string> Fields(JsonNode payment) =>
         payment["extra_fields"]!.AsArray().ToDictionary(f => (string)f!["extra_field"]!, f => (string)f!["value"]!);
 
-    [Fact]
-    public void SalePostsThePaymentThenCompletes()
+    [Theory]
+    [InlineData("payment_sale", "sale", 25.5)]
+    [InlineData("payment_refund", "refund", -25.5)]
+    public void SaleOrRefundPostsThePaymentThenCompletes(string callerCode, string type, decimal amount)
     {
-        int id = Pending("payment_sale");
-        Run(Link(id, "sale"));
+        int id = Pending(callerCode);
+        Run(Link(id, type));
 
         var complete = Update(id, "complete");
         var saved = JsonNode.Parse((string)complete["extra_data"]!)!;
@@ -65,9 +67,9 @@ public class CardPaymentTests : IClassFixture<Service>
         var fields = Fields(payment);
         Assert.Equal("Ready.", (string)complete["text"]!);
         Assert.Equal((int)complete["item_id"]!, (int)saved["payment_id"]!);
-        Assert.Equal(25.5m, (decimal)payment["amount"]!);
+        Assert.Equal(amount, (decimal)payment["amount"]!);
         Assert.Equal("AUD", fields["currency"]);
-        Assert.Contains("SALE\n25.50 AUD", fields["receipt_customer"]);
+        Assert.Contains(type.ToUpper() + "\n25.50 AUD", fields["receipt_customer"]);
         Assert.All(new[] { "receipt_merchant", "reference_number", "card_number", "card_type", "void_reference", "auth_code" }, f => Assert.NotEmpty(fields[f]));
     }
 
