@@ -181,7 +181,7 @@ namespace ObvoDex.Models
             catch (Exception e)
             {
                 ignoreTerminalStatusUpdates = true;
-                UpdateStatus("error", "Error connecting to terminal: " + e.Message);
+                UpdateStatus("error", "Error connecting to terminal: " + e.Message, true);
                 Disconnect();
                 if (Avalonia.Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime lifetime)
                 {
