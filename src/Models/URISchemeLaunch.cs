@@ -25,8 +25,8 @@ namespace ObvoDex.Models {
                     if (path.Length < 3 || string.IsNullOrEmpty(path[2]) || path[2].IndexOf('?') < 0) {
                         return;
                     }
-                    var httpG1 = path[2].Split('?');
-                    if (httpG1.Length < 2 || !int.TryParse(httpG1[0], out int statusID) || statusID < 0) {
+                    var statusAndQuery = path[2].Split('?');
+                    if (statusAndQuery.Length < 2 || !int.TryParse(statusAndQuery[0], out int statusID) || statusID < 0) {
                         return;
                     }
                     var httpPrms = ParseParams(uri, $"{URIScheme}://{companyID}/http/{statusID}?");
@@ -41,8 +41,8 @@ namespace ObvoDex.Models {
                         if (path.Length < 4 || string.IsNullOrEmpty(path[3]) || path[3].IndexOf('?') < 0) {
                             return;
                         }
-                        var paymentG1 = path[3].Split('?');
-                        if (paymentG1.Length < 2 || !int.TryParse(paymentG1[0], out int transactionID) || transactionID < 1) {
+                        var transactionAndQuery = path[3].Split('?');
+                        if (transactionAndQuery.Length < 2 || !int.TryParse(transactionAndQuery[0], out int transactionID) || transactionID < 1) {
                             return;
                         }
                         var paymentPrms = ParseParams(uri, $"{URIScheme}://{companyID}/payment/anzwl/{transactionID}?");
@@ -54,11 +54,11 @@ namespace ObvoDex.Models {
 
         private static Dictionary<string, string> ParseParams(string uri, string pathSoFar) {
             var prms = new Dictionary<string, string>();
-            string[] g2 = uri.Substring(pathSoFar.Length).Split('&');
-            if (g2.Length < 1) {
+            string[] pairs = uri.Substring(pathSoFar.Length).Split('&');
+            if (pairs.Length < 1) {
                 return prms;
             }
-            foreach (var param in g2) {
+            foreach (var param in pairs) {
                 if (!string.IsNullOrEmpty(param)) {
                     var kv = param.Split('=');
                     if (kv.Length >= 2 && !prms.ContainsKey(kv[0])) {
