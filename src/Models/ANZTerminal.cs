@@ -76,11 +76,11 @@ namespace ObvoDex.Models
                 }
                 return;
             }
-            if (Avalonia.Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime dSt)
+            if (Avalonia.Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
             {
-                if (dSt?.MainWindow != null)
+                if (desktop?.MainWindow != null)
                 {
-                    dSt.MainWindow.WindowState = WindowState.Normal;
+                    desktop.MainWindow.WindowState = WindowState.Normal;
                 }
             }
             // Keep polling for a cancellation from ZalreRix
@@ -88,8 +88,8 @@ namespace ObvoDex.Models
             {
                 while (true)
                 {
-                    var sure = await StatusUpdate.API_Get(new StatusUpdateRequest { status_id = StatusID }, ED.api_url, ED.api_token);
-                    if (sure != null && sure.success && sure.status != null && sure.status.caller_code == "cancelled")
+                    var latest = await StatusUpdate.API_Get(new StatusUpdateRequest { status_id = StatusID }, ED.api_url, ED.api_token);
+                    if (latest != null && latest.success && latest.status != null && latest.status.caller_code == "cancelled")
                     {
                         // Cancel in UI thread
                         Dispatcher.UIThread.Post(() =>
@@ -447,8 +447,8 @@ namespace ObvoDex.Models
                     return;
                 }
                 // Get the payment back - next bit (logging refunds) requires knowledge of payment_id
-                Payment? ppt = resp.payments.FirstOrDefault(p => p.pos_id == posId);
-                if (ppt == null)
+                Payment? addedPayment = resp.payments.FirstOrDefault(p => p.pos_id == posId);
+                if (addedPayment == null)
                 {
                     UpdateStatus("error", "Error saving payment to ZalreRix - payment not added", true);
                     Disconnect();
@@ -457,8 +457,8 @@ namespace ObvoDex.Models
                 // Finish everything up
                 UpdateStatus(null, "Ready.");
                 // Once the above is confirmed, update the activity log
-                string ppExtra = Utils.JSONSerialise(ppt);
-                StatusUpdate.API_Update(new UpdateStatusUpdateRequest { status = new StatusUpdate { status_id = StatusID, code = "complete", text = "Ready.", item_id = ppt.payment_id, extra_data = ppExtra } }, ED.api_url, ED.api_token, true);
+                string paymentJSON = Utils.JSONSerialise(addedPayment);
+                StatusUpdate.API_Update(new UpdateStatusUpdateRequest { status = new StatusUpdate { status_id = StatusID, code = "complete", text = "Ready.", item_id = addedPayment.payment_id, extra_data = paymentJSON } }, ED.api_url, ED.api_token, true);
 
             }
             Disconnect();
