@@ -133,10 +133,9 @@ namespace ObvoDex.Models {
             if (statusID > 0) {
                 status_id = statusID;
             }
-            if (Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime) {
-                var lt = Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime;
-                if (lt?.MainWindow != null) {
-                    lt.MainWindow!.WindowState = WindowState.Minimized;
+            if (Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime lt) {
+                if (lt.MainWindow != null) {
+                    lt.MainWindow.WindowState = WindowState.Minimized;
                 }
             }
             RunRequest(rw);
@@ -157,9 +156,8 @@ namespace ObvoDex.Models {
                 if (response?.response != null) {
                     UpdateStatus(null, "Response received");
                 }
-                if (Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime) {
-                    var lt = Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime;
-                    lt?.Shutdown();
+                if (Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime lt) {
+                    lt.Shutdown();
                 }
             } else {
                 UpdateStatus(null, "Response received - attempting to forward it back");
@@ -186,9 +184,8 @@ namespace ObvoDex.Models {
                 if (liveResp != null && liveResp.request != null) {
                     RunRequest(liveResp.request);
                 } else {
-                    if (Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime) {
-                        var lt = Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime;
-                        lt?.Shutdown();
+                    if (Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime lt) {
+                        lt.Shutdown();
                     }
                 }
             }
@@ -258,7 +255,7 @@ namespace ObvoDex.Models {
                     response = new Response() {
                         success = false,
                         error = new SSAPI.Error() {
-                            code = "UNKNOWNERROR",
+                            code = SSAPI.Error.Code_UnknownError,
                             message = errorMsg
                         }
                     }
@@ -269,7 +266,7 @@ namespace ObvoDex.Models {
                     response = new Response() {
                         success = false,
                         error = new SSAPI.Error() {
-                            code = "UNKNOWNERROR",
+                            code = SSAPI.Error.Code_UnknownError,
                             message = ex.Message
                         }
                     }
